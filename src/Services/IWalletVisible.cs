@@ -1,0 +1,7 @@
+namespace Welrodex.Lib.Services;
+
+public interface IWalletVisible
+{
+    bool WalletVisible { get;  }
+    event Action<bool> WalletVisibleChanged;
+}

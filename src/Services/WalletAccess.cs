@@ -1,0 +1,8 @@
+namespace Welrodex.Lib.Services;
+
+public enum WalletAccess
+{
+    Read,
+    ReadWrite,
+    Owner
+}

@@ -1,0 +1,11 @@
+using Microsoft.AspNetCore.Components;
+using Microsoft.JSInterop;
+using Welrodex;
+using Welrodex.Lib;
+
+namespace Welrodex.Lib
+{
+    public class _Imports : ComponentBase
+    {
+    }
+}
