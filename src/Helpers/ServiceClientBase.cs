@@ -56,7 +56,7 @@ public class ServiceClientBase
         multipartFormContent.Add(fileContent, "file", file.File.Name);
 
         var response = await GetClient(authenticationResult)
-            .PostAsync("https://fileupload.example/upload", multipartFormContent);
+            .PostAsync(GetUrl(service, parameters), multipartFormContent);
 
         await EnsureSuccess(response);
 
@@ -71,7 +71,7 @@ public class ServiceClientBase
         multipartFormContent.Add(fileContent, "file", fileName);
 
         var response = await _httpClient.CreateClient(_httpClientKey)
-            .PostAsync("https://fileupload.example/upload", multipartFormContent);
+            .PostAsync(GetUrl(service, parameters), multipartFormContent);
 
         await EnsureSuccess(response);
 

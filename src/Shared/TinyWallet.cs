@@ -73,7 +73,7 @@ namespace Welrodex.Lib.Shared
 					// Logo path is built from the lowercased chain enum, e.g. Blockchain.Polygon
 					// gives logo_polygon.png. With no selected chain it becomes logo_.png.
 					__builder.AddAttribute(6, "src",
-						"_content/Welrodex.Client.Lib/assets/logo_" + _selectedChain?.Blockchain.ToString().ToLower() + ".png"
+						"_content/Welrodex.Lib/assets/logo_" + _selectedChain?.Blockchain.ToString().ToLower() + ".png"
 					);
 					__builder.AddAttribute(7, "alt", "Connected to " +
 						_selectedChain?.Blockchain
@@ -82,7 +82,7 @@ namespace Welrodex.Lib.Shared
 					__builder.CloseElement();
 					if (IsLoggedInWithMetamask())
 					{
-						__builder.AddMarkupContent(8, "<img alt=\"metamask\" class=\"metamask\" src=\"_content/Welrodex.Client.Lib/assets/MetaMask_Fox.svg\">");
+						__builder.AddMarkupContent(8, "<img alt=\"metamask\" class=\"metamask\" src=\"_content/Welrodex.Lib/assets/MetaMask_Fox.svg\">");
 					}
 
 					// The gas icon needs both an active smart account and a non-blank GasPolicy on
@@ -154,7 +154,7 @@ namespace Welrodex.Lib.Shared
 				__builder.AddAttribute(35, "class", "posterNetworkImg");
 				__builder.AddAttribute(36, "style", "margin: -3px;");
 				__builder.AddAttribute(37, "src",
-					"_content/Welrodex.Client.Lib/assets/logo_" + _selectedChain?.Blockchain.ToString().ToLower() + ".png"
+					"_content/Welrodex.Lib/assets/logo_" + _selectedChain?.Blockchain.ToString().ToLower() + ".png"
 				);
 				__builder.AddAttribute(38, "alt", "Connected to " +
 					_selectedChain?.Blockchain
@@ -207,7 +207,7 @@ namespace Welrodex.Lib.Shared
 				__builder.AddAttribute(59, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
 					AttachMetamask
 				));
-				__builder.AddMarkupContent(60, "<img alt=\"metamask\" class=\"metamask\" src=\"_content/Welrodex.Client.Lib/assets/MetaMask_Fox.svg\">");
+				__builder.AddMarkupContent(60, "<img alt=\"metamask\" class=\"metamask\" src=\"_content/Welrodex.Lib/assets/MetaMask_Fox.svg\">");
 				__builder.CloseElement();
 				__builder.CloseElement();
 				__builder.AddMarkupContent(61, "\r\n\t\t\t");

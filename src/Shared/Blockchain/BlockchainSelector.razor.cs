@@ -105,6 +105,7 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
 			Model.Blockchain.Ethereum => EthereumComponent,
 			Model.Blockchain.Binance => BinanceComponent,
 			Model.Blockchain.Taraxa => TaraxaComponent,
+			Model.Blockchain.Redbelly => RedbellyComponent,
 			_ => null
 		};
 	}

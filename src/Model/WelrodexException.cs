@@ -1,0 +1,8 @@
+namespace Welrodex.Model.Exceptions;
+
+public class WelrodexException : Exception
+{
+    public WelrodexException(string message) : base(message)
+    {
+    }
+}
