@@ -107,6 +107,7 @@ public class ServiceClientBase
     {
         var response = await (anonymous ? _httpClient.CreateClient() : _httpClient.CreateClient(_httpClientKey))
             .PostAsJsonAsync(GetUrl(service, parameters), obj, options);
+        await EnsureSuccess(response);
         var responseContentString = await response.Content.ReadAsByteArrayAsync();
         return GetJsonFromUtf8<TReturn>(responseContentString,options);
     }

@@ -102,6 +102,7 @@ public class ServiceTests
         await Assert.ThrowsAsync<WelrodexException>(() => client.UploadFile<FileUploadResult>("upload", "x", "a.txt"));
         http.Status = HttpStatusCode.InternalServerError;
         await Assert.ThrowsAsync<HttpRequestException>(() => client.Send(new Item()));
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.SendAndFetch(new Item()));
         Assert.Equal("http://api.test/items?a=1&c=3", client.GetUrl("items", ("a", "1"), ("b", " "), ("c", "3")));
     }
 
