@@ -39,12 +39,16 @@ public class WalletTests
     {
         using var context = new BunitContext();
         context.AddWelrodex();
-        context.JSInterop.Setup<MetamaskInitResponse>("MyLib.InitializeMetamask", _ => true).SetResult(Answer(true));
+        var metamask = context.JSInterop.Setup<MetamaskInitResponse>("MyLib.InitializeMetamask", _ => true);
         var deployment = new AccountMetadata { SelectedChain = Model.Blockchain.Polygon };
         IWallet active = null;
         var cut = context.Render<BlockchainSelector>(p => p.Add(x => x.Kind, BlockchainKind.Testnet)
-            .Add(x => x.Deployment, deployment).Add(x => x.StateChanged, w => active = w));
+            .Add(x => x.Deployment, null).Add(x => x.StateChanged, w => active = w));
+        Assert.Empty(cut.Markup);
+        cut.Render(p => p.Add(x => x.Deployment, deployment));
+        metamask.SetResult(Answer(true));
 
+        cut.WaitForAssertion(() => Assert.IsType<Polygon>(active));
         Assert.Equal(12, cut.FindAll("option").Count);
         Assert.Equal("BNB Smart Chain", cut.Find("option[value=Binance]").TextContent);
         cut.Find("select").Change("Redbelly");

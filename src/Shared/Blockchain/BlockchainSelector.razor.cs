@@ -64,6 +64,8 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
 
 	private BlockchainSelectorVisible walletVisibleObj = new BlockchainSelectorVisible();
 
+	private bool walletsSubscribed;
+
 	public void UpdateBlockchain(Model.Blockchain blockchain)
 	{
 		if (Deployment.SelectedChain == blockchain)
@@ -112,8 +114,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
 
 	protected override Task OnAfterRenderAsync(bool firstRender)
 	{
-		if (firstRender)
+		if (!walletsSubscribed && NearComponent != null)
 		{
+			walletsSubscribed = true;
 			NearComponent.StateChanged += OnStateChange;
 			PolygonComponent.StateChanged += OnStateChange;
 			AuroraComponent.StateChanged += OnStateChange;
