@@ -282,9 +282,10 @@ namespace Welrodex.Lib.Shared
 		protected override async Task OnInitializedAsync()
 		{
 			await base.OnInitializedAsync();
-			// Subscribed once per instance. Dispose unsubscribes it so a disposed component is not
+			// Subscribed once per instance. Dispose unsubscribes both so a disposed component is not
 			// re-rendered.
 			WalletUpdateHandler.OnUpdateCalled += UpdateCalled;
+			WalletUpdateHandler.OnLogin += ReloadAuthState;
 		}
 
 		protected override async Task OnParametersSetAsync()
@@ -300,8 +301,6 @@ namespace Welrodex.Lib.Shared
 			// chain id from the user's claims is looked up.
 			_selectedChain = WalletUpdateHandler.Network ?? NetworkService.GetNetworkById(chainId);
 			_loaded = true;
-			// Dispose removes this handler.
-			WalletUpdateHandler.OnLogin += ReloadAuthState;
 		}
 
 		/// <summary>

@@ -17,6 +17,7 @@ public class FakeLoginProvider : ILoginProvider
     public ClaimsPrincipal User = new(new ClaimsIdentity());
     public bool AaEnabled;
     public List<string> Calls = new();
+    public int StateReads;
 
     public static ClaimsPrincipal SignedIn(LoginMethod method, string wallet = "0x1234567890abcdef1234", string chainId = "137")
     {
@@ -27,7 +28,11 @@ public class FakeLoginProvider : ILoginProvider
         }, "test"));
     }
 
-    public Task<AuthenticationState> GetAuthenticationStateAsync() => Task.FromResult(new AuthenticationState(User));
+    public Task<AuthenticationState> GetAuthenticationStateAsync()
+    {
+        StateReads++;
+        return Task.FromResult(new AuthenticationState(User));
+    }
 
     public Task Login(LoginMethod method, string returnUrl)
     {

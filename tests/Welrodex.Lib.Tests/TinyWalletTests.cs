@@ -76,6 +76,21 @@ public class TinyWalletTests : BunitContext
     }
 
     [Fact]
+    public async Task TinyWallet_ReloadsOnceForALoginHoweverOftenItsParametersAreSetAndNotOnceDisposed()
+    {
+        var cut = RenderSignedIn(LoginMethod.Web3Auth);
+        cut.Render(p => p.Add(x => x.Rounded, true));
+        cut.Render(p => p.Add(x => x.Rounded, false));
+        var reads = _login.StateReads;
+
+        await cut.InvokeAsync(Handler.InvokeLogin);
+        Assert.Equal(reads + 1, _login.StateReads);
+        await DisposeComponentsAsync();
+        await Handler.InvokeLogin();
+        Assert.Equal(reads + 1, _login.StateReads);
+    }
+
+    [Fact]
     public void TinyWallet_SmartAccountToggleTurnsOffThenOnAndIsRefusedUnderMetaMask()
     {
         _login.AaEnabled = true;
