@@ -352,6 +352,7 @@ namespace Welrodex.Lib.Shared
 
 		private void ToggleGrouping(String grouping)
 		{
+			ActiveGroupings ??= new List<string>();
 			if (ActiveGroupings.Contains(grouping))
 				ActiveGroupings.Remove(grouping);
 			else
@@ -370,7 +371,8 @@ namespace Welrodex.Lib.Shared
 			if (propName.Contains("."))//complex type nested
 			{
 				var temp = propName.Split(new char[] { '.' }, 2);
-				return GetPropertyValue(GetPropertyValue(src, temp[0]), temp[1]);
+				var parent = GetPropertyValue(src, temp[0]);
+				return parent == null ? null : GetPropertyValue(parent, temp[1]);
 			}
 			else
 			{

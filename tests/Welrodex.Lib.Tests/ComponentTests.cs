@@ -92,14 +92,14 @@ public class ComponentTests : BunitContext
     };
 
     private IRenderedComponent<DataGrid<Row>> Grid(Action<ComponentParameterCollectionBuilder<DataGrid<Row>>> more = null,
-        List<Row> rows = null, List<string> columns = null)
+        List<Row> rows = null, List<string> columns = null, bool activeGroupings = true)
     {
         return Render<DataGrid<Row>>(p =>
         {
             p.Add(x => x.DataSource, rows ?? Rows)
                 .Add(x => x.Columns, columns ?? new List<string> { "Name", "Team", "Points", "Score" })
                 .Add(x => x.Groupings, new List<string> { "Team" })
-                .Add(x => x.ActiveGroupings, new List<string>())
+                .Add(x => x.ActiveGroupings, activeGroupings ? new List<string>() : null)
                 .Add(x => x.LongColumns, new List<string> { "Points" })
                 .Add(x => x.FloatColumns, new List<string> { "Score" })
                 .Add(x => x.SearchableColumns, new List<string> { "Name" })
@@ -150,6 +150,10 @@ public class ComponentTests : BunitContext
         Assert.Equal(new[] { "Avg||20|2.25|", "Avg||20|2.5|" }, Cells(cut, "tbody tr.avg"));
         cut.Find(".groupingLine button").Click();
         Assert.Empty(cut.FindAll("tbody tr.sum"));
+
+        var withoutActiveGroupings = Grid(activeGroupings: false);
+        withoutActiveGroupings.Find(".groupingLine button").Click();
+        Assert.Equal(new[] { "Red", "Blue" }, withoutActiveGroupings.FindAll("tr.groupHeader").Select(x => x.TextContent));
     }
 
     [Fact]
@@ -175,8 +179,8 @@ public class ComponentTests : BunitContext
         Assert.Equal("y", DataGrid<Row>.GetPropertyValue(row, "tags[1]"));
         Assert.Equal("z", DataGrid<Row>.GetPropertyValue(row, "Boss.Tags[0]"));
         Assert.Null(DataGrid<Row>.GetPropertyValue(row, "Missing"));
-        Assert.Throws<ArgumentException>(() => DataGrid<Row>.GetPropertyValue(new Row(), "Boss.Name"));
-        var cut = Grid(rows: new List<Row> { row }, columns: new List<string> { "Name", "Boss.Name" });
-        Assert.Equal(new[] { "Ann|Bea" }, Cells(cut, "tbody tr:not(.groupHeader)"));
+        Assert.Null(DataGrid<Row>.GetPropertyValue(new Row(), "Boss.Name"));
+        var cut = Grid(rows: new List<Row> { row, new Row { Name = "Cy" } }, columns: new List<string> { "Name", "Boss.Name" });
+        Assert.Equal(new[] { "Ann|Bea", "Cy|" }, Cells(cut, "tbody tr:not(.groupHeader)"));
     }
 }
