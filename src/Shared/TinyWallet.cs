@@ -257,10 +257,7 @@ namespace Welrodex.Lib.Shared
 				__builder.AddMarkupContent(82, "\r\n\t\t\t");
 				__builder.OpenElement(83, "a");
 				__builder.AddAttribute(84, "class", "btnPrimary");
-				__builder.AddAttribute(85, "href",
-					_selectedChain?.TopUpUrl
-				);
-				__builder.AddAttribute(86, "target", "_blank");
+				__builder.AddAttribute(85, "href", "javascript:void(0);");
 				__builder.AddAttribute(87, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this,
 					login
 				));

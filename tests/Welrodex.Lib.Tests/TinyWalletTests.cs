@@ -120,7 +120,10 @@ public class TinyWalletTests : BunitContext
     [Fact]
     public void TinyWallet_AttachesAndDetachesMetaMaskAndLinksToLogIn()
     {
-        Render<TinyWallet>().Find("a.btnPrimary").Click();
+        Handler.Update("80002");
+        var login = Render<TinyWallet>().Find("a.btnPrimary");
+        Assert.Equal(("javascript:void(0);", null), (login.GetAttribute("href"), login.GetAttribute("target")));
+        login.Click();
         Assert.Equal("http://localhost/authentication/login", Services.GetRequiredService<NavigationManager>().Uri);
 
         var cut = RenderSignedIn(LoginMethod.Web3Auth);
