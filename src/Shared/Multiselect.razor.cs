@@ -17,7 +17,7 @@ public partial class Multiselect
 
             return Small
                 ? x.Count() + " selected"
-                : string.Join(", ", List);
+                : string.Join(", ", x);
         });
         set => _textFunction = value;
     }
