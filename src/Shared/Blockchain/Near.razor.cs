@@ -308,11 +308,11 @@ public partial class Near : ComponentBase, IWallet
     {
         if (Wallet.SelectedBlockchainKind == BlockchainKind.Testnet)
         {
-            return Wallet.NearTestnet?.Replace(".testnet", "");
+            return Wallet.NearTestnet is string name && name.EndsWith(".testnet") ? name[..^".testnet".Length] : Wallet.NearTestnet;
         }
         else
         {
-            return Wallet.NearMainnet?.Replace(".near", "");
+            return Wallet.NearMainnet is string name && name.EndsWith(".near") ? name[..^".near".Length] : Wallet.NearMainnet;
         }
     }
 
