@@ -387,12 +387,8 @@ namespace Welrodex.Lib.Shared
 					int intIndexToGet = Convert.ToInt32(indexToGet);
 					propName = propName.Replace(bracketsToReplace, "");
 					PropertyInfo indexedProp = src.GetType().GetProperty(propName, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
-					Type t = indexedProp.PropertyType;
-					if (t.IsGenericType &&
-						t.GetGenericTypeDefinition() == typeof(List<>))
+					if (indexedProp?.GetValue(src, null) is System.Collections.IList list)
 					{
-						var list = (System.Collections.IList)indexedProp
-							.GetValue(src, null);
 						var value = list[intIndexToGet];
 						return value;
 					}
