@@ -272,9 +272,10 @@ namespace Welrodex.Lib.Shared
 		public bool Rounded { get; set; }
 		/// <summary>
 		/// Static, so it is shared by every instance. It completes once with the first address from
-		/// UpdateCalled, and Dispose swaps in a fresh, uncompleted source.
+		/// UpdateCalled, and the Dispose of the last open panel swaps in a fresh, uncompleted source.
 		/// </summary>
 		public static TaskCompletionSource<string> AccountAddress = new TaskCompletionSource<string>();
+		private static int _openPanels;
 
 		protected override async Task OnInitializedAsync()
 		{
@@ -283,6 +284,7 @@ namespace Welrodex.Lib.Shared
 			// re-rendered.
 			WalletUpdateHandler.OnUpdateCalled += UpdateCalled;
 			WalletUpdateHandler.OnLogin += ReloadAuthState;
+			_openPanels++;
 		}
 
 		protected override async Task OnParametersSetAsync()
@@ -343,8 +345,12 @@ namespace Welrodex.Lib.Shared
 		{
 			WalletUpdateHandler.OnUpdateCalled -= UpdateCalled;
 			WalletUpdateHandler.OnLogin -= ReloadAuthState;
-			// Replaces the shared task so that the next panel instance can complete it again.
-			AccountAddress = new TaskCompletionSource<string>();
+			// Once no panel is open, replaces the shared task so that the next panel instance can
+			// complete it again.
+			if (--_openPanels == 0)
+			{
+				AccountAddress = new TaskCompletionSource<string>();
+			}
 		}
 
 		private async Task AttachMetamask()
@@ -391,9 +397,9 @@ namespace Welrodex.Lib.Shared
 
 			if (!string.IsNullOrWhiteSpace(_wallet) || !string.IsNullOrWhiteSpace(_aaWallet))
 			{
-				// _aaWallet wins whenever it is non-null. The result goes through
+				// _aaWallet wins whenever it is non-blank. The result goes through
 				// WalletHelpers.FormatAddress, so it is not the raw address.
-				return WalletHelpers.FormatAddress(_aaWallet ?? _wallet);
+				return WalletHelpers.FormatAddress(string.IsNullOrWhiteSpace(_aaWallet) ? _wallet : _aaWallet);
 			}
 			else
 			{
