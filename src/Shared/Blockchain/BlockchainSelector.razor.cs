@@ -150,7 +150,7 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
 	}
 
 	protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder) {
-    if ((object)this.Deployment == null)
+    if (this.Deployment == null)
         {
         return;
         }
@@ -167,12 +167,12 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
 
         __builder.OpenElement(6, "select");
         __builder.AddAttribute(7, "name", "blockchain");
-        __builder.AddAttribute(8, "value", (System.Object)(this.Deployment?.SelectedChain));
+        __builder.AddAttribute(8, "value", this.Deployment?.SelectedChain);
         __builder.AddAttribute(9, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.ChangeEventArgs>(this, UpdateBlockchain));
             foreach (var blockchain in this.AvailableChains)
             {
         __builder.OpenElement(10, "option");
-        __builder.AddAttribute(11, "value", (System.Object)(blockchain));
+        __builder.AddAttribute(11, "value", blockchain);
         __builder.AddContent(12, EnumExtensions.GetEnumDescription(blockchain));
         __builder.CloseElement();
             }
@@ -186,9 +186,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.OpenElement(15, "div");
         __builder.AddAttribute(16, "class", "row");
         __builder.OpenComponent<Near>(17);
-        __builder.AddAttribute(18, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(19, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(20, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(18, "Kind", Kind);
+        __builder.AddAttribute(19, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(20, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(21, (__value) => {
                 NearComponent = (Near)__value;
         }
@@ -196,9 +196,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(22, "\r\n\r\n\t\t");
         __builder.OpenComponent<Polygon>(23);
-        __builder.AddAttribute(24, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(25, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(26, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(24, "Kind", Kind);
+        __builder.AddAttribute(25, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(26, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(27, (__value) => {
                 PolygonComponent = (Polygon)__value;
         }
@@ -206,9 +206,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(28, "\r\n\t\t\r\n\t\t");
         __builder.OpenComponent<Aurora>(29);
-        __builder.AddAttribute(30, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(31, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(32, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(30, "Kind", Kind);
+        __builder.AddAttribute(31, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(32, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(33, (__value) => {
                 AuroraComponent = (Aurora)__value;
         }
@@ -216,9 +216,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(34, "\r\n\r\n\t\t");
         __builder.OpenComponent<Taraxa>(35);
-        __builder.AddAttribute(36, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(37, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(38, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(36, "Kind", Kind);
+        __builder.AddAttribute(37, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(38, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(39, (__value) => {
                 TaraxaComponent = (Taraxa)__value;
         }
@@ -226,9 +226,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(40, "\r\n\t\t");
         __builder.OpenComponent<Redbelly>(41);
-        __builder.AddAttribute(42, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(43, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(44, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(42, "Kind", Kind);
+        __builder.AddAttribute(43, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(44, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(45, (__value) => {
                 RedbellyComponent = (Redbelly)__value;
         }
@@ -236,9 +236,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(46, "\r\n\r\n\t\t");
         __builder.OpenComponent<Scroll>(47);
-        __builder.AddAttribute(48, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(49, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(50, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(48, "Kind", Kind);
+        __builder.AddAttribute(49, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(50, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(51, (__value) => {
                 ScrollComponent = (Scroll)__value;
         }
@@ -246,9 +246,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(52, "\r\n\r\n\t\t");
         __builder.OpenComponent<Avalanche>(53);
-        __builder.AddAttribute(54, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(55, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(56, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(54, "Kind", Kind);
+        __builder.AddAttribute(55, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(56, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(57, (__value) => {
                 AvalancheComponent = (Avalanche)__value;
         }
@@ -256,9 +256,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(58, "\r\n\r\n\t\t");
         __builder.OpenComponent<Ethereum>(59);
-        __builder.AddAttribute(60, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(61, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(62, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(60, "Kind", Kind);
+        __builder.AddAttribute(61, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(62, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(63, (__value) => {
                 EthereumComponent = (Ethereum)__value;
         }
@@ -266,9 +266,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(64, "\r\n\r\n\t\t");
         __builder.OpenComponent<Evmos>(65);
-        __builder.AddAttribute(66, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(67, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(68, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(66, "Kind", Kind);
+        __builder.AddAttribute(67, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(68, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(69, (__value) => {
                 EvmosComponent = (Evmos)__value;
         }
@@ -276,9 +276,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(70, "\r\n\t\t");
         __builder.OpenComponent<Base>(71);
-        __builder.AddAttribute(72, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(73, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(74, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(72, "Kind", Kind);
+        __builder.AddAttribute(73, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(74, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(75, (__value) => {
                 BaseComponent = (Base)__value;
         }
@@ -286,9 +286,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(76, "\r\n\t\t");
         __builder.OpenComponent<Bttc>(77);
-        __builder.AddAttribute(78, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(79, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(80, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(78, "Kind", Kind);
+        __builder.AddAttribute(79, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(80, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(81, (__value) => {
                 BttcComponent = (Bttc)__value;
         }
@@ -296,9 +296,9 @@ public class BlockchainSelector : ComponentBase, IWalletVisible
         __builder.CloseComponent();
         __builder.AddMarkupContent(82, "\r\n\r\n\t\t");
         __builder.OpenComponent<Binance>(83);
-        __builder.AddAttribute(84, "Kind", (Welrodex.Model.BlockchainKind)(Kind));
-        __builder.AddAttribute(85, "WalletVisible", (Welrodex.Lib.Services.IWalletVisible)(walletVisibleObj));
-        __builder.AddAttribute(86, "Wallet", (Welrodex.Model.AccountMetadata)(Deployment));
+        __builder.AddAttribute(84, "Kind", Kind);
+        __builder.AddAttribute(85, "WalletVisible", walletVisibleObj);
+        __builder.AddAttribute(86, "Wallet", Deployment);
         __builder.AddComponentReferenceCapture(87, (__value) => {
                 BinanceComponent = (Binance)__value;
         }
