@@ -119,7 +119,7 @@ namespace Welrodex.Lib.Shared
 					__builder.AddAttribute(37, "class", "groupHeader");
 					__builder.AddAttribute(38, "b-dl21x0m7hm");
 					__builder.OpenElement(39, "th");
-					__builder.AddAttribute(40, "colspan", (object)(Columns.Count + 1));
+					__builder.AddAttribute(40, "colspan", Columns.Count + 1);
 					__builder.AddAttribute(41, "b-dl21x0m7hm");
 					__builder.OpenElement(42, "h2");
 					__builder.AddAttribute(43, "b-dl21x0m7hm");
@@ -220,7 +220,7 @@ namespace Welrodex.Lib.Shared
 							{
 								__builder.OpenElement(87, "td");
 								__builder.AddAttribute(88, "b-dl21x0m7hm");
-								__builder.AddContent(89, (object)gr.Sum(x => GetLong(x, col)));
+								__builder.AddContent(89, gr.Sum(x => GetLong(x, col)));
 								__builder.CloseElement();
 							}
 							else
@@ -228,7 +228,7 @@ namespace Welrodex.Lib.Shared
 							{
 								__builder.OpenElement(90, "td");
 								__builder.AddAttribute(91, "b-dl21x0m7hm");
-								__builder.AddContent(92, (object)gr.Sum(x => GetDecimal(x, col)));
+								__builder.AddContent(92, gr.Sum(x => GetDecimal(x, col)));
 								__builder.CloseElement();
 							}
 							else
@@ -249,7 +249,7 @@ namespace Welrodex.Lib.Shared
 							{
 								__builder.OpenElement(100, "td");
 								__builder.AddAttribute(101, "b-dl21x0m7hm");
-								__builder.AddContent(102, (object)gr.Average(x => GetLong(x, col)));
+								__builder.AddContent(102, gr.Average(x => GetLong(x, col)));
 								__builder.CloseElement();
 							}
 							else
@@ -257,7 +257,7 @@ namespace Welrodex.Lib.Shared
 							{
 								__builder.OpenElement(103, "td");
 								__builder.AddAttribute(104, "b-dl21x0m7hm");
-								__builder.AddContent(105, (object)gr.Average(x => GetDecimal(x, col)));
+								__builder.AddContent(105, gr.Average(x => GetDecimal(x, col)));
 								__builder.CloseElement();
 							}
 							else
@@ -370,9 +370,9 @@ namespace Welrodex.Lib.Shared
 			if (propName == null) throw new ArgumentException("Value cannot be null.", "propName");
 			if (propName.Contains("."))//complex type nested
 			{
-				var temp = propName.Split(new char[] { '.' }, 2);
-				var parent = GetPropertyValue(src, temp[0]);
-				return parent == null ? null : GetPropertyValue(parent, temp[1]);
+				var parts = propName.Split(new char[] { '.' }, 2);
+				var parent = GetPropertyValue(src, parts[0]);
+				return parent == null ? null : GetPropertyValue(parent, parts[1]);
 			}
 			else
 			{
@@ -389,8 +389,7 @@ namespace Welrodex.Lib.Shared
 					PropertyInfo indexedProp = src.GetType().GetProperty(propName, BindingFlags.IgnoreCase | BindingFlags.Public | BindingFlags.Instance);
 					if (indexedProp?.GetValue(src, null) is System.Collections.IList list)
 					{
-						var value = list[intIndexToGet];
-						return value;
+						return list[intIndexToGet];
 					}
 
 				}
