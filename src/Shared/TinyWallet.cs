@@ -292,8 +292,7 @@ namespace Welrodex.Lib.Shared
 			await base.OnParametersSetAsync();
 			// The extension check runs before the auth reload so that _metamaskSupported is set
 			// before _loaded allows rendering.
-			var metamask = await JsRuntime.InvokeAsync<bool>("MyLib.IsMetamaskInstalled");
-			_metamaskSupported = metamask;
+			_metamaskSupported = await JsRuntime.InvokeAsync<bool>("MyLib.IsMetamaskInstalled");
 			await ReloadAuthState();
 			var chainId = _state.User.GetChainId();
 			// A network already announced by WalletUpdateHandler takes precedence. Otherwise the
@@ -321,11 +320,11 @@ namespace Welrodex.Lib.Shared
 			_aaWallet = null;
 		}
 
-		private void UpdateCalled(Network network, string s)
+		private void UpdateCalled(Network network, string aaWallet)
 		{
 			// Skips duplicates: a second call with the same address and same network name, e.g.
 			// ("Polygon", "0xabc") twice, changes nothing and does not re-render.
-			if (_aaWallet == s)
+			if (_aaWallet == aaWallet)
 			{
 				if (network?.Name == _selectedChain?.Name)
 				{
@@ -333,7 +332,7 @@ namespace Welrodex.Lib.Shared
 				}
 			}
 			_selectedChain = network;
-			_aaWallet = s;
+			_aaWallet = aaWallet;
 			_walletInitialized = true;
 			// TrySetResult completes the shared task only on the first call; later calls are
 			// no-ops.
