@@ -108,8 +108,8 @@ public class ServiceClientBase
         var response = await (anonymous ? _httpClient.CreateClient() : _httpClient.CreateClient(_httpClientKey))
             .PostAsJsonAsync(GetUrl(service, parameters), obj, options);
         await EnsureSuccess(response);
-        var responseContentString = await response.Content.ReadAsByteArrayAsync();
-        return GetJsonFromUtf8<TReturn>(responseContentString,options);
+        var responseBytes = await response.Content.ReadAsByteArrayAsync();
+        return GetJsonFromUtf8<TReturn>(responseBytes,options);
     }
 
     protected async Task<string> PostString(string service, string obj,
@@ -183,13 +183,13 @@ public class ServiceClientBase
 
         await EnsureSuccess(response);
 
-        var responseContentString = await response.Content.ReadAsByteArrayAsync();
-        return GetJsonFromUtf8<T>(responseContentString,options);
+        var responseBytes = await response.Content.ReadAsByteArrayAsync();
+        return GetJsonFromUtf8<T>(responseBytes,options);
     }
 
-    private T GetJsonFromUtf8<T>(byte[] responseContentString, JsonSerializerOptions options)
+    private T GetJsonFromUtf8<T>(byte[] responseBytes, JsonSerializerOptions options)
     {
-        var reader = new Utf8JsonReader(responseContentString);
+        var reader = new Utf8JsonReader(responseBytes);
         return JsonSerializer.Deserialize<T>(ref reader, options);
     }
 }
