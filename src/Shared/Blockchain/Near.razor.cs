@@ -278,8 +278,7 @@ public partial class Near : ComponentBase, IWallet
     private async Task<GetSignInStateResponse> GetSignInState(bool stateChangeUpdate = false)
     {
         var accountName = Wallet.GetAddress(Kind);
-        var result = await JsRunTime.InvokeAsync<GetSignInStateResponse>("MyLib.GetSignInState", NetworkService.GetNetwork(Wallet.GetIsland(Kind)), accountName, FullAccessRequired);
-        signInResponse = result;
+        signInResponse = await JsRunTime.InvokeAsync<GetSignInStateResponse>("MyLib.GetSignInState", NetworkService.GetNetwork(Wallet.GetIsland(Kind)), accountName, FullAccessRequired);
         if(stateChangeUpdate)
         {
             await InvokeStateHasChanged();
