@@ -398,7 +398,7 @@ namespace Welrodex.Lib.Shared
 			{
 				// _aaWallet wins whenever it is non-blank. The result goes through
 				// WalletHelpers.FormatAddress, so it is not the raw address.
-				return WalletHelpers.FormatAddress(string.IsNullOrWhiteSpace(_aaWallet) ? _wallet : _aaWallet);
+				return WalletHelpers.FormatAddress(IsSmartWalletActive() ? _aaWallet : _wallet);
 			}
 			else
 			{
